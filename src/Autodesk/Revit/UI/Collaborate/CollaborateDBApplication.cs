@@ -1,0 +1,113 @@
+using System;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Collaborate;
+using Autodesk.Revit.DB.Collaborate.Interface;
+using Autodesk.Revit.DB.Events;
+using Autodesk.RevitServer.Versioning.Client;
+using System.Linq;
+using A360ExternalResources;
+
+namespace Autodesk.Revit.UI.Collaborate
+{
+    /// <summary>
+    /// Manage collaboration commands for Revit.
+    /// </summary>
+    public class CollaborateDBApplication : IExternalDBApplication
+    {
+        #region Collaboration Stuff for Revit
+
+        public ExternalDBApplicationResult OnStartup(ControlledApplication application)
+        {
+            // Must run before any handler fires, because publishing relies on the versioning
+            // client created here.
+            CollaborateUtils.Initialize();
+            ManagementClientInterface.AddProductInformation(application.VersionName, application.VersionBuild);
+            VersioningClientFactory.AddProductInformation(application.VersionName, application.VersionBuild);
+            application.DocumentOpening += application_DocumentOpening;
+            application.DocumentSavedAs += application_DocumentSavedAs;
+            application.DocumentOpened += application_DocumentOpened;
+            application.DocumentClosing += application_DocumentClosing;
+            return ExternalDBApplicationResult.Succeeded;
+        }
+
+        void application_DocumentClosing(object sender, DocumentClosingEventArgs e)
+        {
+            Application app = sender as Application;
+            if (null == app)
+            {
+                // The message names the opening handler even though this is the closing handler.
+                throw new System.Exception("from application_DocumentOpening.");
+            }
+
+            // A null document makes the registration step register the resource server rather than
+            // unregister it.
+            ManageA360ResourceServerRegistration(app, null);
+        }
+
+        public ExternalDBApplicationResult OnShutdown(ControlledApplication application)
+        {
+            // DocumentOpening is never detached here, so that handler stays attached after
+            // shutdown.
+            application.DocumentSavedAs -= application_DocumentSavedAs;
+            application.DocumentOpened -= application_DocumentOpened;
+            application.DocumentClosing -= application_DocumentClosing;
+            return ExternalDBApplicationResult.Succeeded;
+        }
+
+        void application_DocumentOpening(object sender, DocumentOpeningEventArgs e)
+        {
+            Application app = sender as Application;
+            if (null == app)
+            {
+                throw new System.Exception("from application_DocumentOpening.");
+            }
+            ManageA360ResourceServerRegistration(app, null);
+        }
+
+        void application_DocumentOpened(object sender, DocumentOpenedEventArgs e)
+        {
+            Application app = sender as Application;
+            if (null == app)
+            {
+                throw new System.Exception("from application_DocumentOpened.");
+            }
+            // Only the opened event passes its document, so registration depends on whether that
+            // model is in the cloud.
+            ManageA360ResourceServerRegistration(app, ((RevitAPIPostDocEventArgs)e).Document);
+        }
+
+        void application_DocumentSavedAs(object sender, DocumentSavedAsEventArgs e)
+        {
+            Application app = sender as Application;
+            if (null == app)
+            {
+                throw new System.Exception("from application_DocumentSavedAs.");
+            }
+
+            Document doc = ((RevitAPIPostDocEventArgs)e).Document;
+            ManageA360ResourceServerRegistration(app, doc);
+            // Runs after registration is settled for the newly saved document, so links are
+            // unloaded under the new registration state.
+            A360ResourceServerLinkedModelHelper.UnloadCloudBasedLinks(doc);
+        }
+
+        /// <summary>
+        /// Manage the state of the A360 Resource Server, registered or unregistered
+        /// </summary>
+        /// <param name="app">Neccessary for debug mode events.</param>
+        /// <param name="doc">Document being examined to determine resource server state. if null, check on previously opened document.</param>
+        internal static void ManageA360ResourceServerRegistration(Application app, Document doc)
+        {
+            // A null document counts as a cloud model, so the open-start and close events always
+            // register and never unregister.
+            if ((null == doc) || (doc.IsModelInCloud))
+            {
+                A360ResourceServer.Register(app, doc);
+                return;
+            }
+            A360ResourceServer.Unregister();
+        }
+        #endregion Collaboration Stuff for Revit
+    }
+}
