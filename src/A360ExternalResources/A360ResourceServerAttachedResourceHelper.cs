@@ -196,20 +196,11 @@ namespace A360ExternalResources
 
 
     /// <summary>
-    /// Returns the last '/' segment, e.g. "/Tower" gives "Tower"; a trailing slash gives an empty
-    /// name. Split always yields at least one element, so the exception branch is never reached.
+    /// Returns the last '/' segment of the path, as A360ResourceServerUtil.GetProjectNameFromPath does.
     /// </summary>
     public string GetProjectNameFromPath(string path)
     {
-      string[] pathParts = path.Split(new char[] { '/' });
-      if (pathParts.Length > 0)
-      {
-        return pathParts[pathParts.Length - 1];
-      }
-      else
-      {
-        throw new ArgumentException();
-      }
+      return A360ResourceServerUtil.GetProjectNameFromPath(path);
     }
 
     public static IDictionary<string, string> CreateReferenceInformation(Guid projectId, Guid resourceId)

@@ -1,7 +1,8 @@
 using Autodesk.Bcg;
 using Autodesk.Bcg.Diagnostics;
 using Autodesk.Revit.ApplicationServices;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 
 namespace Diagnostics
 {

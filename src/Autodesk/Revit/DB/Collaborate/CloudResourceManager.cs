@@ -12,7 +12,7 @@ using Autodesk.C4R.Client.Revit;
 using Autodesk.C4R.Model.Client.DataContracts;
 using Autodesk.Revit.DB.Collaborate.Services;
 using Autodesk.Revit.UI.Collaborate;
-using C4R = Autodesk.Revit.DB.Collaborate.Services.C4R;
+using C4R = Autodesk.C4R;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Autodesk.Extensions;

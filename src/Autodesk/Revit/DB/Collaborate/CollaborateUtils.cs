@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
@@ -17,6 +18,9 @@ using DBManagedServices;
 using A360ExternalResources;
 
 using Autodesk.Bcg.Diagnostics;
+using Autodesk.C4R.Client.FeatureFlags;
+using Autodesk.Http;
+using Diagnostics;
 
 namespace Autodesk.Revit.DB.Collaborate
 {
@@ -100,6 +104,23 @@ namespace Autodesk.Revit.DB.Collaborate
             JournalCollaborationStatus(application, callersName, message + exceptionMessage);
         }
 
+        /// <summary>
+        /// Journals through the journal logger that start-up registers; nothing is written before start-up.
+        /// </summary>
+        public static void JournalCollaborationStatus(string callersName, string message)
+        {
+            ILog logger = JournalLoggerRegistration.Logger;
+            if (logger != null)
+            {
+                logger.Info("Collaborate: " + callersName + ": " + message);
+            }
+        }
+
+        public static void JournalCollaborationException(string callersName, string message, System.Exception e)
+        {
+            JournalCollaborationStatus(callersName, message + GetExceptionMessage(e));
+        }
+
         public static string GetExceptionMessage(System.Exception e)
         {
             if (DebugModeInterface.getVerboseExceptionJournaling())
@@ -109,6 +130,59 @@ namespace Autodesk.Revit.DB.Collaborate
             return ""; // make no assumptions about ship configuration.
         }
         #endregion Journaling
+
+        #region Requests
+        /// <summary>
+        /// Waits for the request; when it faulted, was cancelled or answered failure, journals the caller, the action
+        /// and the correlation id and returns false.
+        /// </summary>
+        public static bool CheckRequestSuccess<T>(string callersName, string action, Task<T> task, string correlationId = null)
+        {
+            try
+            {
+                task.Wait();
+            }
+            catch (AggregateException)
+            {
+                // The task's state tells the failure below.
+            }
+
+            if (task.IsFaulted || task.IsCanceled)
+            {
+                string reason = task.IsCanceled ? "the request was cancelled" : task.Exception.InnerException.Message;
+                JournalCollaborationStatus(callersName, action + " failed (correlation id '" + correlationId + "'): " + reason);
+                return false;
+            }
+
+            Response response = task.Result as Response;
+            return response == null || CheckRequestSuccess(callersName, action, response, correlationId);
+        }
+
+        /// <summary>
+        /// True when the service answered success; otherwise journals the caller, the action and the status.
+        /// </summary>
+        public static bool CheckRequestSuccess(string callersName, string action, Response response, string correlationId = null)
+        {
+            if (response != null && response.IsSuccessStatusCode)
+            {
+                return true;
+            }
+
+            string status = (response == null) ? "no response" : "status " + (int)response.StatusCode + " " + response.StatusCode;
+            JournalCollaborationStatus(callersName, action + " failed (correlation id '" + correlationId + "'): " + status);
+            return false;
+        }
+
+        /// <summary>
+        /// The feature flags client of the cloud resource manager made at start-up; null before start-up or when the
+        /// gateway client cannot be initialized.
+        /// </summary>
+        public static IFeatureFlagsClient GetFeatureFlagsClient()
+        {
+            CloudResourceManager manager = CollaborateDBApplication.CloudResourceManager;
+            return (manager == null) ? null : manager.GetFeatureFlagsClient().Result;
+        }
+        #endregion Requests
 
         #region Enabling Collaboration
         /// <summary>
@@ -196,6 +270,14 @@ namespace Autodesk.Revit.DB.Collaborate
                 publishModelAsync(document, cloudProject.Id, modelId);
             }
             return modelId;
+        }
+
+        /// <summary>
+        /// Publish the latest version of the model at the cloud path in the background.
+        /// </summary>
+        public static void PublishModel(Document document, ModelPath modelPath)
+        {
+            publishModelAsync(document, modelPath.GetProjectGUID(), modelPath.GetModelGUID());
         }
 
         /// <summary>
@@ -378,6 +460,18 @@ namespace Autodesk.Revit.DB.Collaborate
         {
             // An empty path means the document has never been saved to disk.
             return 0 == document.PathName.Length;
+        }
+
+        /// <summary>
+        /// The model name with the Revit file extension, which is not appended again when the name already ends with it.
+        /// </summary>
+        public static string AppendFileExtensionToModelName(string modelName)
+        {
+            if (modelName.EndsWith(_RevitFileExtension, StringComparison.OrdinalIgnoreCase))
+            {
+                return modelName;
+            }
+            return modelName + _RevitFileExtension;
         }
 
         public static string DocumentFileName(Document document)

@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB.Collaborate
                                             // path, which is meant to strip a leading
                                             // parent-directory step so the file is looked for
                                             // under the base folder.
-                                            upiFullene = BaseFilePath + (upiFileRelativePath.Remove(0, 3));
+                                            upiFullene = Path.Combine(BaseFilePath, upiFileRelativePath.Remove(0, 3));
                                         }
                                         // FileVersion can be null when the file carries no version
                                         // resource.

@@ -4,9 +4,12 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.DB.Collaborate.Interface;
 using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.DB.ExternalService;
 using Autodesk.RevitServer.Versioning.Client;
 using System.Linq;
 using A360ExternalResources;
+using CloudServer;
+using Diagnostics;
 
 namespace Autodesk.Revit.UI.Collaborate
 {
@@ -17,8 +20,38 @@ namespace Autodesk.Revit.UI.Collaborate
     {
         #region Collaboration Stuff for Revit
 
+        /// <summary>
+        /// The environment variable that holds the suffix of the cloud context tenant.
+        /// </summary>
+        private const string ContextTenantSuffixVariable = "COLLABORATE_CONTEXT_TENANT_SUFFIX";
+
+        private static string s_revitVersion;
+
+        /// <summary>
+        /// The cloud resource manager made at start-up and shared by the cloud external server and the navigation.
+        /// </summary>
+        public static CloudResourceManager CloudResourceManager { get; private set; }
+
+        /// <summary>
+        /// The version number of the host application, read at start-up, e.g. "2025".
+        /// </summary>
+        public static string GetRevitVersion()
+        {
+            return s_revitVersion;
+        }
+
+        /// <summary>
+        /// The suffix of the cloud context tenant from its setting; empty when unset.
+        /// </summary>
+        public static string ReadContextTenantSuffix()
+        {
+            return Environment.GetEnvironmentVariable(ContextTenantSuffixVariable) ?? "";
+        }
+
         public ExternalDBApplicationResult OnStartup(ControlledApplication application)
         {
+            JournalLoggerRegistration.RegisterLoggerInstance(application);
+            s_revitVersion = application.VersionNumber;
             // Must run before any handler fires, because publishing relies on the versioning
             // client created here.
             CollaborateUtils.Initialize();
@@ -28,6 +61,15 @@ namespace Autodesk.Revit.UI.Collaborate
             application.DocumentSavedAs += application_DocumentSavedAs;
             application.DocumentOpened += application_DocumentOpened;
             application.DocumentClosing += application_DocumentClosing;
+
+            CloudResourceManager = new CloudResourceManager();
+            ExternalService cloudService = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.CloudExternalService);
+            CloudExternalServer cloudServer = new CloudExternalServer(CloudResourceManager);
+            if (!cloudService.IsRegisteredServerId(cloudServer.GetServerId()))
+            {
+                //Register our cloud external server in the session
+                cloudService.AddServer(cloudServer);
+            }
             return ExternalDBApplicationResult.Succeeded;
         }
 

@@ -8,7 +8,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web;
-using Microsoft.Practices.Unity;
+using Unity;
 using Autodesk.Bcg;
 using Autodesk.Bcg.Configuration;
 using Autodesk.C4R.Client;
@@ -148,7 +148,7 @@ namespace Autodesk.Revit.DB.Collaborate.Services
 
             int server = ManageSSO.getServer();
             // If the server value isn't in the expected range, don't proceed, something has gone wrong.
-            if (server < 0 || server > 3)
+            if (server < 0 || server >= Constants.OxygenServerUrls.Length)
             {
                 return;
             }
