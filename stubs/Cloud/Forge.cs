@@ -1,6 +1,7 @@
 // Replacement for the cloud's data-management (Forge) client library and its service: hubs,
 // projects, folders, items and folder permissions, answered from the CloudStore with paging, a
-// correlation id per request and a faulted task (HttpRequestStatusException 404) for an unknown id.
+// correlation id per request, a faulted task (HttpRequestStatusException 404) for an unknown id,
+// and a 401 answer to a request made while nobody is signed in (the host's ManageSSO).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +17,7 @@ using Autodesk.Http;
 using Autodesk.Http.Tasks;
 using Autodesk.JsonApi;
 using Autodesk.JsonApi.Model;
+using Autodesk.Revit.DB.Collaborate;
 using Newtonsoft.Json.Linq;
 
 namespace Autodesk.C4R.Client.Forge.Model.Generic
@@ -190,12 +192,14 @@ namespace Autodesk.C4R.Client.Forge
 
         public Task<GetHubsResponse> GetHubsAsync(GetHubsRequest request)
         {
+            if (Unauthorized(out Task<GetHubsResponse> refused)) return refused;
             var hubs = CloudStore.Hubs.Select(h => new Hub { Id = h.Id, Name = h.Name, Region = h.Region }).ToList();
             return Task.FromResult(new GetHubsResponse { Hubs = hubs });
         }
 
         public Task<GetProjectsResponse> GetProjectsAsync(GetProjectsRequest request)
         {
+            if (Unauthorized(out Task<GetProjectsResponse> refused)) return refused;
             if (!CloudStore.Hubs.Any(h => h.Id == request.HubId))
             {
                 return ServiceTasks.Failed<GetProjectsResponse>(HttpStatusCode.NotFound, "hub '" + request.HubId + "'");
@@ -207,6 +211,7 @@ namespace Autodesk.C4R.Client.Forge
 
         public Task<GetTopFoldersResponse> GetTopFoldersAsync(GetTopFoldersRequest request)
         {
+            if (Unauthorized(out Task<GetTopFoldersResponse> refused)) return refused;
             var project = CloudStore.Projects.FirstOrDefault(p => p.Id == request.ProjectId && p.HubId == request.HubId);
             if (project == null)
             {
@@ -218,6 +223,7 @@ namespace Autodesk.C4R.Client.Forge
 
         public Task<GetFolderContentsResponse> GetFolderContentsAsync(GetFolderContentsRequest request)
         {
+            if (Unauthorized(out Task<GetFolderContentsResponse> refused)) return refused;
             string folderId = request.FolderUrn.ToString();
             if (!CloudStore.Folders.Any(f => f.Id == folderId && f.ProjectId == request.ProjectId))
             {
@@ -249,6 +255,7 @@ namespace Autodesk.C4R.Client.Forge
 
         public Task<GetItemResponse> GetItemAsync(GetItemRequest request)
         {
+            if (Unauthorized(out Task<GetItemResponse> refused)) return refused;
             string itemId = request.ItemId.ToString();
             var item = CloudStore.Items.FirstOrDefault(i => i.Id == itemId && CloudStore.Folders.Any(f => f.Id == i.FolderId && f.ProjectId == request.ProjectId));
             if (item == null)
@@ -260,6 +267,7 @@ namespace Autodesk.C4R.Client.Forge
 
         public Task<CheckPermissionResponse> CheckPermissionAsync(CheckPermissionRequest request)
         {
+            if (Unauthorized(out Task<CheckPermissionResponse> refused)) return refused;
             var document = new ApiDocument();
             foreach (var resource in request.Resources)
             {
@@ -279,6 +287,13 @@ namespace Autodesk.C4R.Client.Forge
                 document.Resources.Add(new ApiResource { Id = request.ProjectId, Type = "commands", Attributes = attributes });
             }
             return Task.FromResult(new CheckPermissionResponse { Document = document });
+        }
+
+        /// <summary>The answer of the service to a request made while nobody is signed in.</summary>
+        private static bool Unauthorized<T>(out Task<T> answer) where T : Response, new()
+        {
+            answer = string.IsNullOrEmpty(ManageSSO.getAccessToken()) ? Task.FromResult(new T { StatusCode = HttpStatusCode.Unauthorized }) : null;
+            return answer != null;
         }
 
         private static List<T> Page<T>(List<T> all, PageParams pageParams, out Maybe<PageParams> next)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Autodesk.C4R.Client.Entities;
 using Autodesk.Revit;
 using Autodesk.Revit.DB;
@@ -107,7 +108,7 @@ namespace CollaborateDB.Tests
         }
 
         [Fact] // J12
-        public void HubsAndProjectsAreListedSortedAndTheClientsServeEachRegion()
+        public async Task HubsAndProjectsAreListedSortedAndTheClientsServeEachRegion()
         {
             Assert.Equal(new[] { "Contoso Design/US", "Studio Team/EMEA" }, server.GetHubs().Select(h => h.Name + "/" + h.Region));
             var projects = server.GetProjects("b.1001", "US");
@@ -119,10 +120,10 @@ namespace CollaborateDB.Tests
             Assert.False(server.IsValidUrn("https://files.example/tower"));
 
             var manager = CollaborateDBApplication.CloudResourceManager;
-            Assert.NotNull(manager.GetChannelClient("EMEA").Result);
-            Assert.NotNull(manager.GetFeatureFlagsClient().Result);
-            Assert.NotNull(manager.GetForgeClientAsync("US").Result);
-            Assert.Null(manager.GetForgeClientAsync("MARS").Result);
+            Assert.NotNull(await manager.GetChannelClient("EMEA"));
+            Assert.NotNull(await manager.GetFeatureFlagsClient());
+            Assert.NotNull(await manager.GetForgeClientAsync("US"));
+            Assert.Null(await manager.GetForgeClientAsync("MARS"));
         }
 
         [Fact]
@@ -142,14 +143,23 @@ namespace CollaborateDB.Tests
         }
 
         [Fact]
-        public void TheGatewayNeedsADefaultEndpointAndBusinessHubsStartWithB()
+        public async Task TheGatewayNeedsADefaultEndpointAndBusinessHubsStartWithB()
         {
             CloudStore.Endpoints.Remove("US");
-            Assert.False(new CloudResourceManager().EnsureGatewayClientInitializedAsync().Result);
+            Assert.False(await new CloudResourceManager().EnsureGatewayClientInitializedAsync());
             Assert.True(host.Journaled("the default gateway endpoint is null"));
 
             CloudStore.Hubs.RemoveAll(h => h.Id.StartsWith("b."));
             Assert.False(server.HasBIM360Accounts());
+        }
+
+        [Fact]
+        public void RequestsTheServiceRefusesGiveNothing()
+        {
+            ManageSSO.AccessToken = null;
+            Assert.Empty(server.GetHubs());
+            Assert.True(host.Journaled("Collaborate: CloudResourceManager.GetHubs: get hubs failed (correlation id ''): status 401 Unauthorized"));
+            Assert.Empty(server.GetProjects("b.1001", "US"));
         }
 
         [Fact] // J13

@@ -50,18 +50,18 @@ namespace CollaborateDB.Tests
         }
 
         [Fact]
-        public void ARegionWithoutAnEndpointGivesNoProjects()
+        public async Task ARegionWithoutAnEndpointGivesNoProjects()
         {
             Assert.Empty(Names(client.getProjects("MARS")));
             Assert.Null(client.getUpgradeProjects("MARS"));
             Assert.Null(client.upgradeProject("MARS", Host.OldTowerGuid));
-            Assert.Null(client.getProjectAsync("MARS", Host.TowerGuid).Result);
+            Assert.Null(await client.getProjectAsync("MARS", Host.TowerGuid));
         }
 
         [Fact] // J21
-        public void AModelIsReadWithItsPermittedUsersButNotTheSignedInUser()
+        public async Task AModelIsReadWithItsPermittedUsersButNotTheSignedInUser()
         {
-            var model = client.getModelAsync("US", Host.TowerGuid, Host.StructureGuid).Result;
+            var model = await client.getModelAsync("US", Host.TowerGuid, Host.StructureGuid);
             Assert.Equal(new[] { "Tower Structure", "sam" }, new[] { model.Name }.Concat(model.Users));
             var names = client.getProjectModelNames("US", Host.TowerGuid);
             Assert.Equal(new[] { "Tower Architecture", "Tower Structure" }, names.Values.OrderBy(n => n));
@@ -69,7 +69,7 @@ namespace CollaborateDB.Tests
         }
 
         [Fact]
-        public void ModelsAreDeletedRecoveredRenamedAndTheirUsersRelinquished()
+        public async Task ModelsAreDeletedRecoveredRenamedAndTheirUsersRelinquished()
         {
             client.deleteModel("US", Host.TowerGuid, Host.StructureGuid);
             Assert.False(client.getProjectModelNames("US", Host.TowerGuid).ContainsKey(Host.StructureGuid));
@@ -79,7 +79,7 @@ namespace CollaborateDB.Tests
             Assert.Contains("\"Name\":\"Tower Frame\"", client.renameModel("US", Host.TowerGuid, Host.StructureGuid, "Tower Frame"));
             Assert.Null(client.renameModel("US", Host.TowerGuid, Guid.NewGuid(), "Nothing"));
 
-            Assert.Empty(client.relinquishUsers("US", Host.TowerGuid, Host.StructureGuid, new[] { "sam", "alex" }).Result.Users);
+            Assert.Empty((await client.relinquishUsers("US", Host.TowerGuid, Host.StructureGuid, new[] { "sam", "alex" })).Users);
             Assert.Equal(new[] { "alex" }, CloudStore.FindModel(Host.TowerGuid, Host.StructureGuid).UsersWithPermission);
         }
 
