@@ -164,7 +164,7 @@ namespace Autodesk.Bcg.Diagnostics
         }
 
         public string Name { get; }
-        /// <summary>Properties added to every LogItem this log writes.</summary>
+        /// <summary>Properties of this log, as given when it was made.</summary>
         public IDictionary<string, object> Properties { get; }
 
         public abstract bool IsDebugEnabled { get; }
@@ -184,13 +184,6 @@ namespace Autodesk.Bcg.Diagnostics
             if (!enabled)
             {
                 return;
-            }
-            if (message is LogItem item)
-            {
-                foreach (var property in Properties.Where(p => !item.Properties.ContainsKey(p.Key)))
-                {
-                    item.Properties[property.Key] = property.Value;
-                }
             }
             WriteInternal(level, message, exception);
         }

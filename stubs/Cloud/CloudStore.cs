@@ -100,6 +100,17 @@ namespace Autodesk.C4R.Client.Entities
             Endpoints[region] = serviceNames.ToDictionary(s => s, s => "https://" + s + "." + region.ToLowerInvariant() + ".cloud.test");
         }
 
+        public static StoredManagementProject FindManagementProject(Guid projectGuid)
+        {
+            return ManagementProjects.FirstOrDefault(p => p.Guid == projectGuid);
+        }
+
+        /// <summary>The folder with that id in the data-management project, or null.</summary>
+        public static StoredFolder FindFolder(string projectId, string folderId)
+        {
+            return Folders.FirstOrDefault(f => f.Id == folderId && f.ProjectId == projectId);
+        }
+
         public static StoredModel FindModel(Guid projectGuid, Guid modelGuid)
         {
             return Models.FirstOrDefault(m => m.ProjectGuid == projectGuid && m.Guid == modelGuid);
@@ -109,7 +120,7 @@ namespace Autodesk.C4R.Client.Entities
         /// <returns>The model, or null for an unknown project.</returns>
         public static StoredModel SaveModel(Guid projectGuid, Guid modelGuid, string name)
         {
-            if (!ManagementProjects.Any(p => p.Guid == projectGuid))
+            if (FindManagementProject(projectGuid) == null)
             {
                 return null;
             }

@@ -225,7 +225,7 @@ namespace Autodesk.C4R.Client.Forge
         {
             if (Unauthorized(out Task<GetFolderContentsResponse> refused)) return refused;
             string folderId = request.FolderUrn.ToString();
-            if (!CloudStore.Folders.Any(f => f.Id == folderId && f.ProjectId == request.ProjectId))
+            if (CloudStore.FindFolder(request.ProjectId, folderId) == null)
             {
                 return ServiceTasks.Failed<GetFolderContentsResponse>(HttpStatusCode.NotFound, "folder '" + folderId + "'");
             }
@@ -257,7 +257,7 @@ namespace Autodesk.C4R.Client.Forge
         {
             if (Unauthorized(out Task<GetItemResponse> refused)) return refused;
             string itemId = request.ItemId.ToString();
-            var item = CloudStore.Items.FirstOrDefault(i => i.Id == itemId && CloudStore.Folders.Any(f => f.Id == i.FolderId && f.ProjectId == request.ProjectId));
+            var item = CloudStore.Items.FirstOrDefault(i => i.Id == itemId && CloudStore.FindFolder(request.ProjectId, i.FolderId) != null);
             if (item == null)
             {
                 return ServiceTasks.Failed<GetItemResponse>(HttpStatusCode.NotFound, "item '" + itemId + "'");
@@ -272,7 +272,7 @@ namespace Autodesk.C4R.Client.Forge
             foreach (var resource in request.Resources)
             {
                 string folderId = resource.Id.ToString();
-                var folder = CloudStore.Folders.FirstOrDefault(f => f.Id == folderId && f.ProjectId == request.ProjectId);
+                var folder = CloudStore.FindFolder(request.ProjectId, folderId);
                 if (folder == null)
                 {
                     return ServiceTasks.Failed<CheckPermissionResponse>(HttpStatusCode.NotFound, "folder '" + folderId + "'");

@@ -114,14 +114,14 @@ namespace Autodesk.RevitServer.Management.Client
         public Task<Project> Get(ProjectRequest request)
         {
             if (!Signed(request)) return ServiceTasks.Failed<Project>(HttpStatusCode.Unauthorized, "project");
-            var stored = CloudStore.ManagementProjects.FirstOrDefault(p => p.Guid == request.Project.Id);
+            var stored = CloudStore.FindManagementProject(request.Project.Id);
             return stored == null ? ServiceTasks.Failed<Project>(HttpStatusCode.NotFound, "project '" + request.Project.Id + "'") : Task.FromResult(ToProject(stored));
         }
 
         public Task<Project> Update(ProjectRequest request)
         {
             if (!Signed(request)) return ServiceTasks.Failed<Project>(HttpStatusCode.Unauthorized, "project");
-            var stored = CloudStore.ManagementProjects.FirstOrDefault(p => p.Guid == request.Project.Id);
+            var stored = CloudStore.FindManagementProject(request.Project.Id);
             if (stored == null) return ServiceTasks.Failed<Project>(HttpStatusCode.NotFound, "project '" + request.Project.Id + "'");
             stored.Name = request.Project.Name;
             stored.Version = (int)request.Project.Version;
@@ -268,7 +268,7 @@ namespace RSCloudClient.ModelData
         public Task<GetAllModelsResponse> GetAllModelsAsync(GetAllModelsRequest request)
         {
             Guid projectGuid = Guid.Parse(request.ProjectId);
-            if (!CloudStore.ManagementProjects.Any(p => p.Guid == projectGuid))
+            if (CloudStore.FindManagementProject(projectGuid) == null)
             {
                 return ServiceTasks.Failed<GetAllModelsResponse>(HttpStatusCode.NotFound, "project '" + projectGuid + "'");
             }

@@ -144,7 +144,7 @@ namespace Autodesk.Revit.DB.Collaborate
 
         public static IProject GetProject(Guid projectId)
         {
-            var stored = CloudStore.ManagementProjects.FirstOrDefault(p => p.Guid == projectId);
+            var stored = CloudStore.FindManagementProject(projectId);
             if (stored == null)
             {
                 throw new ArgumentException("The cloud project '" + projectId + "' is not found.");
