@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
+using Autodesk.Bcg;
 using Autodesk.Bcg.Configuration;
 using Autodesk.C4R.Client.Entities;
 using Autodesk.C4R.Model.Client.DataContracts;
@@ -101,7 +102,8 @@ namespace Autodesk.RevitServer.Management.Client
         public IUserClient CreateUserClient() { return new UserClient(); }
     }
 
-    /// <summary>Projects of the management service; an unsigned request is refused (401).</summary>
+    /// <summary>Projects of the management service; an unsigned request is refused (401), one with no
+    /// endpoint can't be sent.</summary>
     internal class ProjectClient : IProjectClient
     {
         public Task<IEnumerable<Project>> GetAll(GetAllProjectsRequest request)
@@ -128,8 +130,9 @@ namespace Autodesk.RevitServer.Management.Client
             return Task.FromResult(ToProject(stored));
         }
 
-        private static bool Signed(IRequest request)
+        private static bool Signed(ManagementRequest request)
         {
+            Guard.IsNull(request.Endpoint, nameof(request.Endpoint));
             return ManagementClientFactory.SignRequest?.Invoke(request) != null;
         }
 
@@ -144,11 +147,12 @@ namespace Autodesk.RevitServer.Management.Client
         }
     }
 
-    /// <summary>The licence server: it authorizes nobody.</summary>
+    /// <summary>The licence server: it authorizes nobody, and refuses (401) a request that names no user.</summary>
     internal class UserClient : IUserClient
     {
         public Task<UserInformation> GetUserInformationAsync(UserRequest request)
         {
+            if (string.IsNullOrEmpty(request.User.Id)) return ServiceTasks.Failed<UserInformation>(HttpStatusCode.Unauthorized, "user");
             return Task.FromResult(new UserInformation { IsAuthorized = false, IsAuthorizedWithSingleUserCloudModels = false });
         }
     }

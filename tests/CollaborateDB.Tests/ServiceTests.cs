@@ -35,6 +35,11 @@ namespace CollaborateDB.Tests
         {
             Assert.False(client.checkAccess());
             Assert.False(client.checkCloudModelsAccess());
+
+            // Nobody signed in: the user service answers 401, and the checks still give false.
+            ManageSSO.UserId = null;
+            Assert.False(client.checkAccess());
+            Assert.False(client.checkCloudModelsAccess());
         }
 
         [Fact] // J20
@@ -132,9 +137,10 @@ namespace CollaborateDB.Tests
             {
                 started.Add(context);
                 tokens.Add(token);
-                return gates[context].Task;
+                // The last context gets no task, after waiting for a free slot.
+                return context < 4 ? gates[context].Task : null;
             });
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < 5; i++)
             {
                 queue.Enqueue(i);
             }
@@ -146,7 +152,7 @@ namespace CollaborateDB.Tests
             gates[0].SetResult(0);
             gates[2].SetResult(2);
             Assert.Equal(0, (await queue.Dequeue()).Item1);
-            Assert.Equal(new[] { 0, 1, 2, 3 }, started);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, started);
 
             queue.Dispose();
             Assert.True(tokens.All(t => t.IsCancellationRequested));

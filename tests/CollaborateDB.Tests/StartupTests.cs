@@ -23,7 +23,7 @@ namespace CollaborateDB.Tests
         }
 
         [Fact] // J1
-        public void StartupJoinsTheAddInAndShutdownDetachesThreeHandlers()
+        public void StartupJoinsTheAddInAndShutdownDetachesItsHandlers()
         {
             Assert.Equal(ExternalDBApplicationResult.Succeeded, host.StartupResult);
             Assert.True(DebugModeInterface.EnableCloudCollaboration);
@@ -39,9 +39,9 @@ namespace CollaborateDB.Tests
             Assert.Equal(ExternalDBApplicationResult.Succeeded, host.AddIn.OnShutdown(host.Controlled));
             try
             {
-                // Only the opening handler is still attached: it registers, and nothing unregisters.
-                host.Application.OpenDocument(host.LocalDocument());
-                Assert.True(Host.ResourceService.IsRegisteredServerId(A360ResourceServer.ServerId));
+                // No handler is still attached: opening a cloud document registers nothing.
+                host.Application.OpenDocument(host.CloudDocument(Host.ArchitectureGuid));
+                Assert.False(Host.ResourceService.IsRegisteredServerId(A360ResourceServer.ServerId));
             }
             finally
             {

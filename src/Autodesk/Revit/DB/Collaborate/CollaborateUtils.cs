@@ -288,8 +288,9 @@ namespace Autodesk.Revit.DB.Collaborate
             StartPublishingModelLatestVersion sf = startPublishingModelLatestVersion;
             Tuple<Guid, Tuple<Document, StartPublishingModelLatestVersion>> callbackState =
                 new Tuple<Guid, Tuple<Document, StartPublishingModelLatestVersion>>(modelId, new Tuple<Document, StartPublishingModelLatestVersion>(document, sf));
-            // Runs publishing on a thread-pool thread; the callback state carries the delegate so
-            // EndInvoke can be called on the same instance.
+            // Runs publishing on a thread-pool thread, which journals through the journal logger
+            // and uses no Revit API object; the callback state carries the delegate so EndInvoke
+            // can be called on the same instance.
             sf.BeginInvoke(document, projectId, modelId, PublishModel_IsCompeleted, callbackState);
         }
 
@@ -305,7 +306,7 @@ namespace Autodesk.Revit.DB.Collaborate
         {
             try
             {
-                JournalCollaborationStatus(document.Application, "PublishModelOnA360", "Start publishing model " + modelId);
+                JournalCollaborationStatus("PublishModelOnA360", "Start publishing model " + modelId);
                 Tuple<String, String> signedParam = new Tuple<string, string>(ManageSSO.getLoginUserId(), ManageSSO.getAccessToken());
                 var task = versioningClient.PublishModelLatestVersionAsync(projectId, modelId, ManageSSO.getSignedUrl);
                 // Waits on the background thread only; any failure arrives wrapped in an
@@ -315,20 +316,21 @@ namespace Autodesk.Revit.DB.Collaborate
             }
             catch (AggregateException e)
             {
-                JournalCollaborationStatus(document.Application, "PublishModelOnA360", "Published model " + modelId + " failed due to " + e.InnerException.Message);
+                JournalCollaborationStatus("PublishModelOnA360", "Published model " + modelId + " failed due to " + e.InnerException.Message);
                 // Rethrows so EndInvoke in the completion callback raises the error again.
                 throw;
             }
             catch (Exception e)
             {
-                JournalCollaborationStatus(document.Application, "PublishModelOnA360" ,"Published model " + modelId + " failed due to " + e.Message);
+                JournalCollaborationStatus("PublishModelOnA360" ,"Published model " + modelId + " failed due to " + e.Message);
                 throw;
             }
         }
 
         /// <summary>
-        /// Runs on a worker thread, not the Revit API thread, and swallows every exception so none
-        /// escapes the callback.
+        /// Runs on a worker thread, not the Revit API thread, so it journals through the journal
+        /// logger and uses no Revit API object; it swallows every exception so none escapes the
+        /// callback.
         /// </summary>
         private static void PublishModel_IsCompeleted(IAsyncResult ret) 
         {
@@ -348,7 +350,7 @@ namespace Autodesk.Revit.DB.Collaborate
                 // EndInvoke rethrows any exception from the publishing thread, so failures are
                 // logged by the catches below.
                 publishResult = sf.EndInvoke(ret) as ModelVersionPublishResult;
-                JournalCollaborationStatus(doc.Application, "PublishModelOnA360","User " + publishResult.Publisher + " published model " + modelIdString
+                JournalCollaborationStatus("PublishModelOnA360","User " + publishResult.Publisher + " published model " + modelIdString
                     + "(Version " + publishResult.Version + ") successfully at " + publishResult.Time);
             }
             catch (AggregateException e)
@@ -359,11 +361,11 @@ namespace Autodesk.Revit.DB.Collaborate
                 {
                     if (publishResult == null)
                     {
-                        JournalCollaborationStatus(doc.Application , "PublishModelOnA360", "Published model " + modelIdString + " failed due to " + e.InnerException.Message);
+                        JournalCollaborationStatus("PublishModelOnA360", "Published model " + modelIdString + " failed due to " + e.InnerException.Message);
                     }
                     else
                     {
-                        JournalCollaborationStatus(doc.Application, "PublishModelOnA360", "User " + publishResult.Publisher + " published model " + modelIdString
+                        JournalCollaborationStatus("PublishModelOnA360", "User " + publishResult.Publisher + " published model " + modelIdString
                               + "(Version " + publishResult.Version + ") failed due to " + e.InnerException.Message);
                     }
                   
@@ -375,11 +377,11 @@ namespace Autodesk.Revit.DB.Collaborate
                 {
                     if (publishResult == null)
                     {
-                        JournalCollaborationStatus(doc.Application, "PublishModelOnA360", "Published model " + modelIdString + " failed due to " + ex.Message);
+                        JournalCollaborationStatus("PublishModelOnA360", "Published model " + modelIdString + " failed due to " + ex.Message);
                     }
                     else
                     {
-                        JournalCollaborationStatus(doc.Application, "PublishModelOnA360", "User " + publishResult.Publisher + " published model " + modelIdString
+                        JournalCollaborationStatus("PublishModelOnA360", "User " + publishResult.Publisher + " published model " + modelIdString
                               + "(Version " + publishResult.Version + ") failed due to " + ex.Message);
                     }
 

@@ -89,10 +89,13 @@ namespace Autodesk.Revit.DB.Collaborate
             while (m_notStartedTasks.Count > 0 && m_runningTasks.Count < m_maxParallelism)
             {
                 var context = m_notStartedTasks.Dequeue();
-                // Unlike Enqueue, a null task is stored here as is, and a later IsCompleted check
-                // or WhenAny would then throw.
+                // As in Enqueue, a null task is dropped, so its context never comes back out of
+                // Dequeue.
                 var task = m_createTaskCallback.Invoke(context, m_source.Token);
-                m_runningTasks.Add(Tuple.Create(context, task));
+                if (task != null)
+                {
+                    m_runningTasks.Add(Tuple.Create(context, task));
+                }
             }
         }
 

@@ -63,14 +63,13 @@ namespace Autodesk.Revit.DB.Collaborate
                             case "build":
                                 // Assumes the sibling after the build label is an element; a text
                                 // node or a missing sibling throws here and is caught below.
-                                var descendantNodes = ((XElement)e.NextNode).DescendantNodes();
-                                // The cast throws on any non-element descendant, such as text, and
-                                // the catch then leaves build empty.
+                                // Only element descendants are read; text and comments are
+                                // passed over.
+                                var descendantNodes = ((XElement)e.NextNode).Descendants();
                                 foreach (XElement dn in descendantNodes)
                                 {
-                                    // A descendant without a name attribute throws here and ends
-                                    // the whole parse.
-                                    if (dn.Attribute("name").Value.Equals("FileAttributeReader"))
+                                    // A descendant without a name attribute is passed over.
+                                    if ((string)dn.Attribute("name") == "FileAttributeReader")
                                     {
                                         string upiFileRelativePath = dn.Attribute("path").Value;
                                         string upiFullene = BaseFilePath + "\\UPI\\" + upiFileRelativePath;

@@ -89,8 +89,7 @@ namespace Autodesk.Revit.UI.Collaborate
 
         public ExternalDBApplicationResult OnShutdown(ControlledApplication application)
         {
-            // DocumentOpening is never detached here, so that handler stays attached after
-            // shutdown.
+            application.DocumentOpening -= application_DocumentOpening;
             application.DocumentSavedAs -= application_DocumentSavedAs;
             application.DocumentOpened -= application_DocumentOpened;
             application.DocumentClosing -= application_DocumentClosing;

@@ -82,10 +82,9 @@ namespace Autodesk.Revit.DB.Collaborate.Services
             }
             var userInformationTask = userClient.GetUserInformationAsync(userRequest);
             // The user counts as authorized with either full access or single-user cloud models
-            // access. Blocking on .Result rethrows a faulted request as an AggregateException
-            // before the success check below runs.
+            // access. A failed request gives false here, and the success check below journals it.
             isAuthorized = userInformationTask.ContinueWith(
-                t => { return t.Result.IsAuthorized || t.Result.IsAuthorizedWithSingleUserCloudModels; }).Result;
+                t => { return t.Status == TaskStatus.RanToCompletion && (t.Result.IsAuthorized || t.Result.IsAuthorizedWithSingleUserCloudModels); }).Result;
             if (!CollaborateUtils.CheckRequestSuccess(
                 "ManagementServiceClient.checkAccess", 
                 $"check access for user '{loginId}'",
@@ -122,10 +121,9 @@ namespace Autodesk.Revit.DB.Collaborate.Services
                 return false;
             }
             var userInformationTask = userClient.GetUserInformationAsync(userRequest);
-            // A failed request surfaces here as an AggregateException through .Result before
-            // CheckRequestSuccess can return false.
+            // A failed request gives false here, and CheckRequestSuccess below journals it.
             isAuthorized = userInformationTask.ContinueWith(
-                t => { return t.Result.IsAuthorizedWithSingleUserCloudModels; }).Result;
+                t => { return t.Status == TaskStatus.RanToCompletion && t.Result.IsAuthorizedWithSingleUserCloudModels; }).Result;
             if (!CollaborateUtils.CheckRequestSuccess(
                 "ManagementServiceClient.checkCloudModelsAccess", 
                 $"check cloud models for user '{loginId}'", 
@@ -260,8 +258,8 @@ namespace Autodesk.Revit.DB.Collaborate.Services
             // carries all its other fields as read.
             Project projectInformation = projectGetTask.Result;
             projectInformation.Version = projectVersion;
-            // The update request is built without setting Endpoint.
-            projectRequest = new ProjectRequest() { Action = HttpAction.Update, Project = projectInformation };
+            // The update request goes to the same endpoint as the get.
+            projectRequest = new ProjectRequest() { Action = HttpAction.Update, Project = projectInformation, Endpoint = projectRequest.Endpoint };
 
             var projectUpdateTask = projectClient.Update(projectRequest);
             if (!CollaborateUtils.CheckRequestSuccess(
