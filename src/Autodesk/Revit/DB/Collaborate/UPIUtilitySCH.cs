@@ -27,18 +27,18 @@ namespace Autodesk.Revit.DB.Collaborate
             string build = "";
             try
             {
-                string BaseFilePath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string UpiConfig = Path.Combine(BaseFilePath, "UPI", "upiconfig.xml");
-                CollaborateUtils.JournalCollaborationStatus("GetUPIConfig", "UpiConfig: " + UpiConfig);
-                string str1 = File.ReadAllText(UpiConfig);
+                string baseFilePath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string upiConfigPath = Path.Combine(baseFilePath, "UPI", "upiconfig.xml");
+                CollaborateUtils.JournalCollaborationStatus("GetUPIConfig", "UpiConfig: " + upiConfigPath);
+                string upiConfigText = File.ReadAllText(upiConfigPath);
                 
-                XDocument xdoc = XDocument.Parse(str1);
-                IEnumerable<XElement> ranks2 = xdoc.Descendants("upi_element");
+                XDocument xdoc = XDocument.Parse(upiConfigText);
+                IEnumerable<XElement> upiElements = xdoc.Descendants("upi_element");
 
                 // Parse once, iterate submodules later to get the version, use respective versions of the module
-                foreach (XElement r2 in ranks2)
+                foreach (XElement upiElement in upiElements)
                 {
-                    IEnumerable<XElement> children = r2.Elements();
+                    IEnumerable<XElement> children = upiElement.Elements();
                     foreach (XElement e in children)
                     {
                         // Children without a value attribute are skipped, since each value acts as
@@ -65,26 +65,26 @@ namespace Autodesk.Revit.DB.Collaborate
                                 // node or a missing sibling throws here and is caught below.
                                 // Only element descendants are read; text and comments are
                                 // passed over.
-                                var descendantNodes = ((XElement)e.NextNode).Descendants();
-                                foreach (XElement dn in descendantNodes)
+                                var descendants = ((XElement)e.NextNode).Descendants();
+                                foreach (XElement descendant in descendants)
                                 {
                                     // A descendant without a name attribute is passed over.
-                                    if ((string)dn.Attribute("name") == "FileAttributeReader")
+                                    if ((string)descendant.Attribute("name") == "FileAttributeReader")
                                     {
-                                        string upiFileRelativePath = dn.Attribute("path").Value;
-                                        string upiFullene = BaseFilePath + "\\UPI\\" + upiFileRelativePath;
-                                        if (!File.Exists(upiFullene))
+                                        string upiFileRelativePath = descendant.Attribute("path").Value;
+                                        string upiFullPath = baseFilePath + "\\UPI\\" + upiFileRelativePath;
+                                        if (!File.Exists(upiFullPath))
                                         {
-                                            CollaborateUtils.JournalCollaborationStatus("GetUPIConfig", "UpiConfig: " + upiFullene + " not found, trying parent directory");
+                                            CollaborateUtils.JournalCollaborationStatus("GetUPIConfig", "UpiConfig: " + upiFullPath + " not found, trying parent directory");
                                             // Drops the first three characters of the relative
                                             // path, which is meant to strip a leading
                                             // parent-directory step so the file is looked for
                                             // under the base folder.
-                                            upiFullene = Path.Combine(BaseFilePath, upiFileRelativePath.Remove(0, 3));
+                                            upiFullPath = Path.Combine(baseFilePath, upiFileRelativePath.Remove(0, 3));
                                         }
                                         // FileVersion can be null when the file carries no version
                                         // resource.
-                                        build = FileVersionInfo.GetVersionInfo(upiFullene).FileVersion;
+                                        build = FileVersionInfo.GetVersionInfo(upiFullPath).FileVersion;
                                     }
                                 }
 
