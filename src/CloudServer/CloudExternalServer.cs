@@ -154,7 +154,7 @@ namespace CloudServer
 						// hub id in its data, and this is what the service uses to find or create
 						// the matching cloud project.
 						Id = data.ProjectId,
-						Name = "ForgeDm",
+						Name = SourceName.ForgeDm,
 						Data = new Dictionary<string, object>() { { Constants.ExternalServicesHubId, data.HubId } },
 					} 
 				},
@@ -238,17 +238,16 @@ namespace CloudServer
 			{
 				var workshareRootGuids = new Dictionary<string, string>();
 				var folderUrn = Urn.FromString(folderId);
-				var cloudResourceManager = m_cloudResourceManager;
-				var getFolderContentsTask = cloudResourceManager.GetFolderContentsAsync(
+				var getFolderContentsTask = m_cloudResourceManager.GetFolderContentsAsync(
 					region,
 					projectId,
 					folderUrn,
 					true);
 				// Team projects skip the permission request and count as readable; both requests
 				// then run at the same time and are awaited together.
-				var checkFolderPermissionsTask = cloudResourceManager.IsTeamProject(projectId)
+				var checkFolderPermissionsTask = m_cloudResourceManager.IsTeamProject(projectId)
 					? Task.FromResult<bool>(true)
-					: cloudResourceManager.CheckFolderPermissionsAsync(region, projectId, folderUrn, new string[] { "read", "create" });
+					: m_cloudResourceManager.CheckFolderPermissionsAsync(region, projectId, folderUrn, new string[] { "read", "create" });
 				// Blocking here with GetAwaiter().GetResult() rethrows the first failing task's
 				// own exception instead of an AggregateException.
 				Task.WhenAll(getFolderContentsTask, checkFolderPermissionsTask).GetAwaiter().GetResult();
@@ -256,17 +255,17 @@ namespace CloudServer
 				// A null folder listing yields an empty dictionary rather than an error.
 				if (getFolderContentsTask.Result != null)
 				{
-					List<Folder> folders = cloudResourceManager.GetFolders(getFolderContentsTask.Result);
+					List<Folder> folders = m_cloudResourceManager.GetFolders(getFolderContentsTask.Result);
 					// Without read and create permission no items are examined, so the result
 					// stays empty.
 					if (checkFolderPermissionsTask.Result)
 					{
-						List<Item> items = cloudResourceManager.GetItems(getFolderContentsTask.Result);
+						List<Item> items = m_cloudResourceManager.GetItems(getFolderContentsTask.Result);
 						// items only has models if has permission.
 						// For team models, the workshared central models in the team project are not stored
 						// as Forge files, skip them since the project id is C4R project id which workshared
 						// central model not related with it.
-						if (!cloudResourceManager.IsTeamProject(projectId)) {
+						if (!m_cloudResourceManager.IsTeamProject(projectId)) {
 						    // Traverse the item list in reverse order because multiple model versions are
 						    // sorted in ascending order.
 						    for (int i = items.Count - 1; i >= 0; i--)
@@ -337,14 +336,10 @@ namespace CloudServer
 
 					// Traverse the hub to try to find the given model guid.
 					var res = m_cloudResourceManager.GetModelInfoByTraverseProject(region, hubId, projectId, projectName, modelGUID);
-					var modelFolderUrn = res.Item1;
 					var foundProject = res.Item2;
 					var modelResult = res.Item4;
 
-					// The first tuple item is returned as the hub id even though it is held in a
-					// variable named for a folder urn; the same mapping is used in the other
-					// branch.
-					hubId = modelFolderUrn;
+					hubId = res.Item1;
 					projectId = foundProject.Key;
 					projectName = foundProject.Value;
 					folderUrn = res.Item3;
@@ -355,14 +350,12 @@ namespace CloudServer
 				{
 					// Get the model info of given project guid and model guid.
 					var res = m_cloudResourceManager.GetModelInfo(region, projectGUID, modelGUID);
-					var modelFolderUrn = res.Item1;
 					var foundProject = res.Item2;
-					var folderResult = res.Item3;
 					var modelResult = res.Item4;
-					hubId = modelFolderUrn;
+					hubId = res.Item1;
 					projectId = foundProject.Key;
 					projectName = foundProject.Value;
-					folderUrn = folderResult;
+					folderUrn = res.Item3;
 					modelUrn = modelResult.Key;
 					modelName = modelResult.Value;
 				}
