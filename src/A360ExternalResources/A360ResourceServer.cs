@@ -301,8 +301,8 @@ namespace A360ExternalResources
 
     public bool HasResource(ExternalResourceReference extRef)
     {
-      const bool defefaultHasResource = true;  
-      return defefaultHasResource;
+      const bool defaultHasResource = true;
+      return defaultHasResource;
     }
 
     public string GetShortName()

@@ -57,10 +57,10 @@ namespace A360ExternalResources
     {
       try
       {
-        LinkLoadContent linkLoadContext = loadResults as LinkLoadContent;
+        LinkLoadContent linkLoadContent = loadResults as LinkLoadContent;
         // Anything other than link content fails without throwing, unlike the failures below,
         // which are rethrown.
-        if (linkLoadContext == null)
+        if (linkLoadContent == null)
         {
           loadResults.LoadStatus = ExternalResourceLoadStatus.LoadFailure;
           return;
@@ -99,7 +99,7 @@ namespace A360ExternalResources
 
         // The path is set even when the refresh failed, pointing Revit at whatever local copy
         // exists.
-        linkLoadContext.SetLinkDataPath(savedPath);
+        linkLoadContent.SetLinkDataPath(savedPath);
         loadResults.LoadStatus = done ? ExternalResourceLoadStatus.Succeeded : ExternalResourceLoadStatus.LoadFailure;
       }
       catch (Exception ex)
