@@ -653,7 +653,7 @@ namespace Autodesk.Revit.DB.Collaborate
                     {
                         projectId = externalService.Id;
                         // A missing hubId entry leaves hubId null, which is rejected below.
-                        hubId = externalService.Data["hubId"]?.ToString();
+                        hubId = externalService.Data[Constants.ExternalServicesHubId]?.ToString();
                     }
                 }
 

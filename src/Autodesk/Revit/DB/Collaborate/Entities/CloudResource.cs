@@ -123,14 +123,7 @@ namespace Autodesk.Revit.DB.Collaborate.Entities
             // directly; a null parent ends the walk with null, so a resource not rooted under a
             // HubResource has no hub. The cast assumes every parent is a CloudResource, which the
             // constructor guarantees.
-            Autodesk.C4R.Client.Forge.Model.Generic.Hub hubResource = ((CloudResource) Parent)?.GetHub();
-            if (hubResource != null)
-            {
-                return hubResource;
-            }
-
-            // Returns null when no ancestor supplies a hub; callers must expect that.
-            return null;
+            return ((CloudResource) Parent)?.GetHub();
         }
     }
     
@@ -153,10 +146,7 @@ namespace Autodesk.Revit.DB.Collaborate.Entities
             // The project is found by walking up the parents the same way until a ProjectResource
             // answers it. Folders and models therefore depend on a ProjectResource somewhere above
             // them, or they report null.
-            Autodesk.C4R.Client.Forge.Model.Generic.Project projectResource = ((CloudResource)Parent)?.GetProject();
-            if (projectResource != null)
-            { return projectResource; }
-            return null;
+            return ((CloudResource)Parent)?.GetProject();
         }
     }
 
