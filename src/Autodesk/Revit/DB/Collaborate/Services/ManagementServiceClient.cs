@@ -308,8 +308,7 @@ namespace Autodesk.Revit.DB.Collaborate.Services
                 return null;
             }
 
-            var project = projectTask.Result;
-            return project;
+            return projectTask.Result;
         }
 
         /// <summary>
@@ -434,7 +433,7 @@ namespace Autodesk.Revit.DB.Collaborate.Services
         public void recoverModel(string region, Guid projectGuid, Guid modelGuid)
         {
             CollaborateUtils.JournalCollaborationStatus("ManagementServiceClient.recoverModel", $"recover model '{modelGuid}' in project '{projectGuid}'");
-            var recoverModel =
+            var recoverModelRequest =
                 new UpdateModelRequest
                 {
                     ProjectId = projectGuid,
@@ -445,13 +444,13 @@ namespace Autodesk.Revit.DB.Collaborate.Services
                     }
                 };
             var modelDataClient = ModelsClientProvider.Instance.GetClient(region);
-            var recoverModelTask = modelDataClient.UpdateModelAsync(recoverModel);
+            var recoverModelTask = modelDataClient.UpdateModelAsync(recoverModelRequest);
             recoverModelTask.GetAwaiter().GetResult();
             CollaborateUtils.CheckRequestSuccess(
                 "ManagementServiceClient.recoverModel", 
                 $"recover model '{modelGuid}' in project '{projectGuid}'", 
                 recoverModelTask, 
-                recoverModel.Headers[HeaderNames.XAdsCorrelationId]);
+                recoverModelRequest.Headers[HeaderNames.XAdsCorrelationId]);
         }
 
         /// <summary>
@@ -516,8 +515,7 @@ namespace Autodesk.Revit.DB.Collaborate.Services
                 // its users refreshed.
                 return null;
             }
-            var model = await getModelAsync(region, projectGuid, modelGuid).ConfigureAwait(false);
-            return model;
+            return await getModelAsync(region, projectGuid, modelGuid).ConfigureAwait(false);
         }
     }
 }

@@ -81,9 +81,7 @@ namespace Autodesk.Revit.DB.Collaborate.Services
                 new MemoryStream(Encoding.UTF8.GetBytes(jsonString)))
             {
                 DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(T));
-                T jsonSer = (T)deserializer.ReadObject(ms);
-
-                return jsonSer;
+                return (T)deserializer.ReadObject(ms);
             }
         }
 
@@ -135,8 +133,7 @@ namespace Autodesk.Revit.DB.Collaborate.Services
             string header = ManageSSO.getOAuth2Header();
             // Parse throws FormatException if the SSO header is not in the form "scheme
             // parameter".
-            var p = AuthenticationHeaderValue.Parse(header);
-            return p;
+            return AuthenticationHeaderValue.Parse(header);
         }
 
         public static void OxygenRedirectToUrl(string url)
