@@ -71,9 +71,7 @@ namespace Autodesk.Revit.DB.Collaborate
 
         public static int GetElementCount(Document doc)
         {
-            FilteredElementCollector fec  = new FilteredElementCollector(doc);
-            int number = fec.GetElementCount();
-            return number;
+            return new FilteredElementCollector(doc).GetElementCount();
         }
 
         #region Initialization
@@ -285,13 +283,13 @@ namespace Autodesk.Revit.DB.Collaborate
         /// </summary>
         private static void publishModelAsync(Document document, Guid projectId, Guid modelId)
         {
-            StartPublishingModelLatestVersion sf = startPublishingModelLatestVersion;
+            StartPublishingModelLatestVersion startPublishing = startPublishingModelLatestVersion;
             Tuple<Guid, Tuple<Document, StartPublishingModelLatestVersion>> callbackState =
-                new Tuple<Guid, Tuple<Document, StartPublishingModelLatestVersion>>(modelId, new Tuple<Document, StartPublishingModelLatestVersion>(document, sf));
+                new Tuple<Guid, Tuple<Document, StartPublishingModelLatestVersion>>(modelId, new Tuple<Document, StartPublishingModelLatestVersion>(document, startPublishing));
             // Runs publishing on a thread-pool thread, which journals through the journal logger
             // and uses no Revit API object; the callback state carries the delegate so EndInvoke
             // can be called on the same instance.
-            sf.BeginInvoke(document, projectId, modelId, PublishModel_IsCompeleted, callbackState);
+            startPublishing.BeginInvoke(document, projectId, modelId, PublishModel_IsCompleted, callbackState);
         }
 
         /// <summary>
@@ -332,7 +330,7 @@ namespace Autodesk.Revit.DB.Collaborate
         /// logger and uses no Revit API object; it swallows every exception so none escapes the
         /// callback.
         /// </summary>
-        private static void PublishModel_IsCompeleted(IAsyncResult ret) 
+        private static void PublishModel_IsCompleted(IAsyncResult ret) 
         {
             if (null == ret) return;
 
@@ -345,11 +343,11 @@ namespace Autodesk.Revit.DB.Collaborate
                 Guid modelId = callbackState.Item1;
                 modelIdString = modelId.ToString();                
                 doc = callbackState.Item2.Item1;
-                var sf = callbackState.Item2.Item2;
+                var startPublishing = callbackState.Item2.Item2;
               
                 // EndInvoke rethrows any exception from the publishing thread, so failures are
                 // logged by the catches below.
-                publishResult = sf.EndInvoke(ret) as ModelVersionPublishResult;
+                publishResult = startPublishing.EndInvoke(ret) as ModelVersionPublishResult;
                 JournalCollaborationStatus("PublishModelOnA360","User " + publishResult.Publisher + " published model " + modelIdString
                     + "(Version " + publishResult.Version + ") successfully at " + publishResult.Time);
             }
