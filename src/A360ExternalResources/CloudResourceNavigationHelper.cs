@@ -200,11 +200,11 @@ namespace A360ExternalResources
 
             if (_cachedParentIdToChildrenIdsMap.TryGetValue(parentId, out childrenIds))
             {
-                foreach (var childrenId in childrenIds)
+                foreach (var childId in childrenIds)
                 {
                     CloudResource cloudResource = null;
 
-                    if (_cachedIdToResourceMap.TryGetValue(childrenId, out cloudResource))
+                    if (_cachedIdToResourceMap.TryGetValue(childId, out cloudResource))
                     {
                         // A direct cast: a cached child under this parent that is not a
                         // HubResource throws InvalidCastException, and the null check only skips
@@ -253,11 +253,11 @@ namespace A360ExternalResources
 
             if (_cachedParentIdToChildrenIdsMap.TryGetValue(parentId, out childrenIds))
             {
-                foreach (var childrenId in childrenIds)
+                foreach (var childId in childrenIds)
                 {
                     CloudResource cloudResource = null;
 
-                    if (_cachedIdToResourceMap.TryGetValue(childrenId, out cloudResource))
+                    if (_cachedIdToResourceMap.TryGetValue(childId, out cloudResource))
                     {
                         var projectResource = (ProjectResource)cloudResource;
 
@@ -312,11 +312,11 @@ namespace A360ExternalResources
             // Using cached information
             if (_cachedParentIdToChildrenIdsMap.TryGetValue(parentId, out childrenIds))
             {
-                foreach (var childrenId in childrenIds)
+                foreach (var childId in childrenIds)
                 {
                     CloudResource cloudResource = null;
 
-                    if (_cachedIdToResourceMap.TryGetValue(childrenId, out cloudResource))
+                    if (_cachedIdToResourceMap.TryGetValue(childId, out cloudResource))
                     {
                         var folderContentResource = (FolderContentResource)cloudResource;
 
@@ -354,12 +354,12 @@ namespace A360ExternalResources
             // Using cached information
             if (_cachedParentIdToChildrenIdsMap.TryGetValue(parentId, out childrenIds))
             {
-                foreach (var childrenId in childrenIds)
+                foreach (var childId in childrenIds)
                 {
                     CloudResource cloudResource = null;
 
                     // Only return FolderContentResource objects
-                    if (_cachedIdToResourceMap.TryGetValue(childrenId, out cloudResource))
+                    if (_cachedIdToResourceMap.TryGetValue(childId, out cloudResource))
                     {
                         // Unlike the other cache readers, this uses "as", so any cached child that
                         // is not a FolderContentResource is skipped rather than throwing.
