@@ -184,9 +184,9 @@ namespace A360ExternalResources
         // Project names are matched exactly, so two projects sharing a name are both listed.
         string projectName = A360ResourceServerUtil.GetProjectNameFromPath(path);
 
-        IEnumerable<IProject> p = projects.Where(proj => proj.Name == projectName);
+        IEnumerable<IProject> matchingProjects = projects.Where(proj => proj.Name == projectName);
 
-        foreach (IProject project in p)
+        foreach (IProject project in matchingProjects)
         {
           IEnumerable<IModel> modelsIt = SynchronousManagementClientAccess.GetModels(project.Id);
           // Excluding the host model keeps a document from being offered as a link to itself.
